@@ -5,7 +5,10 @@ namespace RsWeeklyTracker.Core;
 
 public interface ITrackerRepository
 {
-    TrackerState Load();
+    /// <summary>
+    /// Returns null when nothing is stored yet, so the caller starts a new state.
+    /// </summary>
+    TrackerState? Load();
     void Save(TrackerState state);
     void Archive(TrackerState state, string reason);
 }

@@ -26,6 +26,24 @@ public sealed class TrackerController
 
     public string? StartupUpdateError { get; }
 
+    public TrackerController(ITrackerRepository repository, Func<DateTimeOffset>? clock = null, bool redstoneEdition = true)
+    {
+        this.repository = repository;
+        this.clock = clock ?? (() => DateTimeOffset.UtcNow);
+        this.redstoneEdition = redstoneEdition;
+        var loaded = repository.Load();
+        // A missing file gives a fresh state that is saved at once, so the file exists before any
+        // later save checks it.
+        state = loaded ?? TrackerState.Create(this.clock(), redstoneEdition);
+        state.Validate();
+        if (loaded is null) repository.Save(state);
+        // A failed period update (a record ahead of the clock, or a failed archive or save) is kept
+        // for the program to show, so it can still open; the next change retries the update.
+        try { EnsureCurrentPeriod(); }
+        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException)
+        { StartupUpdateError = exception.Message; }
+    }
+
     /// <summary>
     /// Hands out a clone, so callers cannot change the held state without going through Commit.
     /// </summary>
@@ -109,7 +127,7 @@ public sealed class TrackerController
         EnsureCurrentPeriod();
         var next = state.Clone();
         foreach (var name in names)
-            next.Characters.Add(new CharacterProgress(name.Trim(), Enumerable.Repeat(false, next.Contents.Count), accountId: accountId, server: server, dailyChecks: Enumerable.Repeat(false, next.DailyContents.Count), manualChecks: Enumerable.Repeat(false, next.ManualContents.Count)) { VisibleTabs = visibleTabs });
+            next.Characters.Add(new CharacterProgress(name.Trim(), Enumerable.Repeat(false, next.Contents.Count), accountId: accountId, server: server, dailyCompleted: Enumerable.Repeat(false, next.DailyContents.Count), manualCompleted: Enumerable.Repeat(false, next.ManualContents.Count)) { VisibleTabs = visibleTabs });
         Commit(next);
     }
 
