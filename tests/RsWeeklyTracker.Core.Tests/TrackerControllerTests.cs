@@ -176,14 +176,14 @@ public sealed class TrackerControllerTests
         controller.ChangeRaidCount(0, 0, 1);
         Assert.Equal("剣士,1,0,0,0\r\n弓,0,0,0,0", controller.FormatRaidText());
 
-        var preview = controller.PreviewRaidTextImport("剣士,1,2,,3\r\n弓,0,0,0,0\n\n魔法使い,1,1,1,1\n弓,9,0");
+        var preview = controller.PreviewRaidTextImport("剣士,1,2,,3\r\n弓,0,0,0,0\n\n魔法使い,1,1,1,1\n弓,4,0,0,0");
         Assert.Equal(1, preview.ChangedCount);
         var row = Assert.Single(preview.Rows, row => row.HasChanges);
         Assert.Equal("剣士", row.Name);
         Assert.Equal([1, 0, 0, 0], row.Before!);
         Assert.Equal([1, 2, 0, 3], row.After!);
         Assert.Contains(preview.Rows, row => row.Name == "魔法使い" && row.Issue == "登録されていないキャラ");
-        Assert.Contains(preview.Rows, row => row.Name == "弓,9,0" && row.Issue!.Contains("5行目"));
+        Assert.Contains(preview.Rows, row => row.Name == "弓,4,0,0,0" && row.Issue!.Contains("5行目"));
 
         controller.ApplyRaidTextImport(preview);
         Assert.Equal([1, 2, 0, 3], controller.State.Characters[0].RaidCounts);
@@ -200,9 +200,10 @@ public sealed class TrackerControllerTests
     {
         using var workspace = new Workspace();
         var controller = workspace.OpenWithCharacters();
-        var preview = controller.PreviewRaidTextImport("剣士,1,1,1,1\n剣士,2,1,1,1\n弓,,,,\nキャラ名不明（添付の番号1）,1,1,1,1");
+        var preview = controller.PreviewRaidTextImport("剣士,1,1,1,1\n剣士,2,1,1,1\n弓,,,,\nキャラ名不明（添付の番号1）,1,1,1,1\n弓,1,1\n,1,1,1,1");
         Assert.Equal(0, preview.ChangedCount);
-        Assert.Equal(["同じキャラの回数が入力内で不一致", "4ボスとも未指定", "キャラ名を取得できていない"], preview.Rows.Select(row => row.Issue));
+        Assert.Equal(["同じキャラの回数が入力内で不一致", "4ボスとも未指定", "キャラ名を取得できていない"], preview.Rows.Take(3).Select(row => row.Issue));
+        Assert.Equal(["5行目", "6行目"], preview.Rows.Skip(3).Select(row => row.Issue![..3]));
     }
 
     [Fact]
