@@ -34,9 +34,9 @@ public sealed class CsvRepository(string directory, bool redstoneEdition = true)
     public void Save(TrackerState state)
     {
         var csv = CsvCodec.Serialize(state);
-        // Loading first sets the baseline fingerprint, so a save before any load still detects a
-        // file created by someone else.
-        if (!loaded) Load();
+        // Without a load the baseline is no file, so a save before any load still detects a file
+        // created by someone else.
+        if (!loaded) { fingerprint = null; loaded = true; }
         // The file is hashed again right before writing so that an edit made outside the app since
         // the last load or save is caught instead of overwritten.
         var current = File.Exists(DataPath) ? SHA256.HashData(ReadBytes(DataPath)) : null;

@@ -47,7 +47,7 @@ public sealed class CharacterProgress
             ?? Enumerable.Repeat(true, ManualCompleted.Count).ToList();
         RaidCounts = raidCounts?.ToList()
             ?? Enumerable.Repeat(0, RaidSchedule.Bosses.Count).ToList();
-        RaidIncluded = Enumerable.Repeat(true, RaidSchedule.Bosses.Count).ToList();
+        RaidIncluded = raidIncluded?.ToList() ?? Enumerable.Repeat(true, RaidSchedule.Bosses.Count).ToList();
         RaidReservationSlot = raidReservationSlot;
     }
 

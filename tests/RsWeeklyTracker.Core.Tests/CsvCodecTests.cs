@@ -20,7 +20,7 @@ public sealed class CsvCodecTests
         レイドコンテンツ,骸骨王,ドラゴート,ソメル・ノチェス,ケルベロス
         ID,a1
         ID,キャラ名,サーバ,REDSTONE,備考,週間表示,デイリー表示,手動表示,レイド表示,週間：A,デイリー：D,手動：M,レイド予約,レイド：骸骨王,レイド：ドラゴート,レイド：ソメル・ノチェス,レイド：ケルベロス
-        a1,剣士,S,2026-12-15 10:00,note,1,0,1,1,1,0,対象外,13:00,3,2,1,0
+        a1,剣士,S,2026-12-15 10:00,note,1,0,1,1,1,0,対象外,13:00,3,2,対象外:1,0
         """;
 
     [Fact]
@@ -31,6 +31,7 @@ public sealed class CsvCodecTests
         Assert.Equal(CharacterTabs.Weekly | CharacterTabs.Manual | CharacterTabs.Raid, character.VisibleTabs);
         Assert.Equal((true, false, false), (character.Completed[0], character.DailyCompleted[0], character.ManualIncluded[0]));
         Assert.Equal((13, 6), (character.RaidReservationSlot, character.RaidCounts.Sum()));
+        Assert.Equal([true, true, false, true], character.RaidIncluded);
 
         character.Notes = "a,\"b\"\r\nc";
         var csv = CsvCodec.Serialize(state);
@@ -105,7 +106,7 @@ public sealed class CsvCodecTests
     [InlineData("13:00", "13:30", "レイド予約欄")]
     [InlineData("13:00,3", "13:00,4", "レイド欄")]
     [InlineData("2026-12-15 10:00", "2026-12-15 25:00", "REDSTONE抽出機")]
-    [InlineData("3,2,1,0", "3,2,1,0,0", "列数")]
+    [InlineData("対象外:1,0", "対象外:1,0,0", "列数")]
     [InlineData("a1,剣士,S", "a1,剣士,X", "サーバ")]
     [InlineData("note", "\"no\"te", "引用符の後")]
     [InlineData("note", "n\"ote", "引用符の位置")]
