@@ -18,25 +18,22 @@ public sealed class CsvRepository(string directory, bool redstoneEdition = true)
     private readonly FileStream lease = OpenLease(Path.GetFullPath(directory));
     private readonly bool redstoneEdition = redstoneEdition;
     private byte[]? fingerprint;
-    private bool loaded;
     public string DataPath { get; } = Path.Combine(Path.GetFullPath(directory), "weekly-checks.csv");
 
     public TrackerState? Load()
     {
-        if (!File.Exists(DataPath)) { fingerprint = null; loaded = true; return null; }
+        if (!File.Exists(DataPath)) { fingerprint = null; return null; }
         var bytes = ReadBytes(DataPath);
         var state = Decode(bytes, redstoneEdition);
         fingerprint = SHA256.HashData(bytes);
-        loaded = true;
         return state;
     }
 
     public void Save(TrackerState state)
     {
         var csv = CsvCodec.Serialize(state);
-        // Without a load the baseline is no file, so a save before any load still detects a file
-        // created by someone else.
-        if (!loaded) { fingerprint = null; loaded = true; }
+        // The fingerprint stays null until a load or save, so a save before any load still detects
+        // a file created by someone else.
         // The file is hashed again right before writing so that an edit made outside the app since
         // the last load or save is caught instead of overwritten.
         var current = File.Exists(DataPath) ? SHA256.HashData(ReadBytes(DataPath)) : null;
