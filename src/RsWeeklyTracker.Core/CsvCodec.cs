@@ -436,8 +436,8 @@ public static class CsvCodec
                 else { field.Append(current); fieldStarted = true; }
             }
             // The length limit is checked after every character, so an oversized field fails as
-            // soon as it grows past 4000.
-            if (field.Length > 4000) throw new InvalidDataException("CSVの項目が長すぎます。");
+            // soon as it grows past the longest notes allowed.
+            if (field.Length > TrackerState.MaxNotesLength) throw new InvalidDataException("CSVの項目が長すぎます。");
         }
         // Text that ends inside quotes fails instead of yielding a partial field.
         if (quoted) throw new InvalidDataException("CSVの引用符が閉じられていません。");

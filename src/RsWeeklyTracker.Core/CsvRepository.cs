@@ -75,7 +75,7 @@ public sealed class CsvRepository(string directory, bool redstoneEdition = true)
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // Files over 4 MB are refused before allocating, which also keeps the length within an int
         // for the array below.
-        if (stream.Length > 4L * 1024 * 1024)
+        if (stream.Length > CsvCodec.MaxBytes)
             throw new InvalidDataException("CSVは4MB以下にしてください。");
         var bytes = new byte[(int)stream.Length];
         stream.ReadExactly(bytes);

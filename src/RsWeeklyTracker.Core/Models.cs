@@ -205,7 +205,7 @@ public sealed class TrackerState
         if (Characters.Any(character =>
             character.RaidCounts.Count != RaidSchedule.Bosses.Count ||
             character.RaidIncluded.Count != RaidSchedule.Bosses.Count ||
-            character.RaidCounts.Any(count => count is < 0 or > 3)))
+            character.RaidCounts.Any(count => count is < 0 or > RaidSchedule.ClearsPerBoss)))
             throw new ArgumentException("レイドは4ボスそれぞれ0～3回で記録してください。");
         if (RaidPeriodStart is null && Characters.Any(character => character.RaidCounts.Any(count => count > 0)))
             throw new ArgumentException("レイドの記録には月開始日が必要です。");

@@ -33,5 +33,5 @@ public static class RedstoneSchedule
 
     public static string Format(DateTimeOffset timestamp) =>
         timestamp.ToString("M/d", System.Globalization.CultureInfo.InvariantCulture) +
-        $"({"日月火水木金土"[(int)timestamp.DayOfWeek]}) " + timestamp.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        $"({CsvCodec.Weekdays[(int)timestamp.DayOfWeek]}) " + timestamp.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -252,7 +252,7 @@ public sealed class TrackerController
         var current = state.Characters[character].RaidCounts[boss];
         // Counts are kept between 0 and 3. Example: at 3, +1 clamps back to 3, equals current, and
         // nothing is saved.
-        var value = Math.Clamp(current + delta, 0, 3);
+        var value = Math.Clamp(current + delta, 0, RaidSchedule.ClearsPerBoss);
         if (value == current) return;
         var next = state.Clone();
         next.Characters[character].RaidCounts[boss] = value;
