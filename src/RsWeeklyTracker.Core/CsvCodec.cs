@@ -211,12 +211,12 @@ public static class CsvCodec
     {
         var raidReservationRow = raidReservation ? 7 : -1;
         var raidContentsRow = raidReservation ? 8 : 7;
-        var raidRow = raid ? 6 : -1;
+        var raidStartRow = raid ? 6 : -1;
         // The minimum row count is the settings rows plus the character header, for example 10 for
         // layout 8 (rows 0 to 8 plus the header). Because this test comes first and
         // short-circuits, no index below is reached on short input.
         if (rows.Count < (raidReservation ? 10 : raid ? 9 : manual ? 7 : 6) || rows[1].Count != 4 || rows[1][0] != "週設定" || rows[2].Count != 3 || rows[2][0] != "日設定" || rows[3].Count == 0 || rows[3][0] != "週間コンテンツ" || rows[4].Count == 0 || rows[4][0] != "デイリーコンテンツ"
-            || (manual && (rows[5].Count == 0 || rows[5][0] != "手動コンテンツ")) || (raid && (rows[raidRow].Count != 2 || rows[raidRow][0] != "月設定")) || (raidReservation && (rows[raidReservationRow].Count != 2 || rows[raidReservationRow][0] != "レイド予約日")) || (raid && !rows[raidContentsRow].SequenceEqual(RaidSchedule.Bosses.Prepend("レイドコンテンツ"))))
+            || (manual && (rows[5].Count == 0 || rows[5][0] != "手動コンテンツ")) || (raid && (rows[raidStartRow].Count != 2 || rows[raidStartRow][0] != "月設定")) || (raidReservation && (rows[raidReservationRow].Count != 2 || rows[raidReservationRow][0] != "レイド予約日")) || (raid && !rows[raidContentsRow].SequenceEqual(RaidSchedule.Bosses.Prepend("レイドコンテンツ"))))
             throw new InvalidDataException("CSVの設定行が正しくありません。");
         var weekly = rows[1]; var daily = rows[2];
         // The daily reset time is parsed even when the daily start is empty, because DailySchedule
@@ -234,9 +234,9 @@ public static class CsvCodec
             dailyStart = new DateTimeOffset(dailyDate.ToDateTime(resetTime), ResetSchedule.JapanOffset);
         }
         DateTimeOffset? raidStart = null;
-        if (raid && rows[raidRow][1] != "")
+        if (raid && rows[raidStartRow][1] != "")
         {
-            if (!DateOnly.TryParseExact(rows[raidRow][1], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var raidDate))
+            if (!DateOnly.TryParseExact(rows[raidStartRow][1], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var raidDate))
                 throw new InvalidDataException("CSVのレイド月開始日が正しくありません。");
             // The raid month start is midnight of the given date at ResetSchedule.JapanOffset.
             raidStart = new DateTimeOffset(raidDate.ToDateTime(TimeOnly.MinValue), ResetSchedule.JapanOffset);

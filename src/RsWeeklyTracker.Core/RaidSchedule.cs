@@ -97,9 +97,9 @@ public static class RaidSchedule
             && normalized.Length is 4 or 5
             && int.TryParse(normalized[..^3],
                 NumberStyles.None, CultureInfo.InvariantCulture,
-                out var named) && named is >= 1 and <= 23)
+                out var hour) && hour is >= 1 and <= 23)
         {
-            slot = named;
+            slot = hour;
             return true;
         }
 

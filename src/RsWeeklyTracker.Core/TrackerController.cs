@@ -168,7 +168,7 @@ public sealed class TrackerController
     {
         // Normalizes the timestamp before the comparison below, so two inputs that normalize to
         // the same value count as no change.
-        var normalized = timestamp is null ? (DateTimeOffset?)null : RedstoneSchedule.Normalize(timestamp.Value);
+        DateTimeOffset? normalized = timestamp is null ? null : RedstoneSchedule.Normalize(timestamp.Value);
         EnsureCurrentPeriod();
         // Only in the redstone edition, and only when a timestamp is set, a checked manual content
         // with this fixed name is unchecked along with the change. IndexOf returns -1 when no
@@ -187,16 +187,16 @@ public sealed class TrackerController
     {
         // Duplicate indices collapse, so each character is written once. An empty selection is
         // rejected before any work is done.
-        var ids = characters.Distinct().ToArray();
-        if (ids.Length == 0) throw new ArgumentException("対象のキャラを1人以上選んでください。");
-        if (ids.Any(index => index < 0 || index >= state.Characters.Count))
+        var indices = characters.Distinct().ToArray();
+        if (indices.Length == 0) throw new ArgumentException("対象のキャラを1人以上選んでください。");
+        if (indices.Any(index => index < 0 || index >= state.Characters.Count))
             throw new ArgumentException("対象のキャラが正しくありません。");
         var normalized = RedstoneSchedule.Normalize(timestamp);
         EnsureCurrentPeriod();
-        if (ids.All(index => state.Characters[index].RedstoneTimestamp == normalized))
+        if (indices.All(index => state.Characters[index].RedstoneTimestamp == normalized))
             return;
         var next = state.Clone();
-        foreach (var index in ids) next.Characters[index].RedstoneTimestamp = normalized;
+        foreach (var index in indices) next.Characters[index].RedstoneTimestamp = normalized;
         Commit(next, "before-redstone-bulk");
     }
 
