@@ -1,6 +1,6 @@
 /*
- * One test a job of TrackerController over a CsvRepository in a temporary folder, then the rules
- * and refusals those jobs rest on.
+ * One test per operation of TrackerController over a CsvRepository in a temporary folder, then the
+ * rules and refusals those operations rest on.
  */
 using RsWeeklyTracker.Core;
 

@@ -1,6 +1,6 @@
 /*
  * A temporary data folder with a CsvRepository on it and a clock the test sets, so each test runs
- * the controller as the program joins it.
+ * the controller the way the program opens it.
  */
 using RsWeeklyTracker.Core;
 
